@@ -27,7 +27,7 @@ namespace CrmHost
                 return 2;
             }
 
-            string orderNumber = "ORD-" + new Random().Next(10000, 99999);
+            string orderNumber = "ORD-00001";
             Guid orderId = service.Create(new Entity("salesorder") { ["ordernumber"] = orderNumber });
             foreach (string status in args.Skip(2))
                 service.Create(new Entity("new_purchaseorder") { ["new_salesorderid"] = orderNumber, ["new_status"] = status });
