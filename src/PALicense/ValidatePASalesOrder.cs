@@ -137,8 +137,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
                         if (entity.Attributes.Contains("salesorderid"))
                         {
-                            Guid SalesOrderId = new Guid(((entity.Attributes["salesorderid"]).ToString()));
-                            string strSalesOrderId = ((entity.Attributes["salesorderid"]).ToString());
+                            Guid SalesOrderId = new Guid(entity.Attributes["salesorderid"].ToString());
                             int code = ((OptionSetValue)entity.Attributes["statuscode"]).Value;
 
                             Entity Order = orgService.Retrieve("salesorder", SalesOrderId, new ColumnSet("statuscode", "ordernumber", "customerid", "name", "totalamount", "owninguser"));
