@@ -146,11 +146,11 @@ namespace Microsoft.Crm.Sdk.Samples
                             if (code == 100001 || code == 100002)
                             {
                                 //We get all pos which are associated to this SO.
-                                //Then we see if all of them is cancelled. then CanAllow will be true.
+                                //Then we see if all of them is cancelled. then AllCanceled will be true.
                                 //only then we Fullfill SO.
 
-                                int CanAllow = 1;
-                                int CanAllow1 = 1;
+                                int AllComplete = 1;
+                                int AllCanceled = 1;
                                 int PONotFound = 0;
 
                                 QueryExpression qryPOs = new QueryExpression
@@ -185,12 +185,12 @@ namespace Microsoft.Crm.Sdk.Samples
 
                                             if (status != null && status != "Canceled")
                                             {
-                                                CanAllow1 = 0;
+                                                AllCanceled = 0;
                                             }
 
                                             if (status != null && status != "Complete")
                                             {
-                                                CanAllow = 0;
+                                                AllComplete = 0;
                                             }
                                         }
                                     }
@@ -200,7 +200,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     PONotFound = 1;
                                 }
 
-                                if ((PONotFound == 1 && CanAllow == 1 && CanAllow1 == 1) || (PONotFound == 0 && CanAllow == 1 && CanAllow1 == 0) || (PONotFound == 0 && CanAllow == 0 && CanAllow1 == 1))
+                                if ((PONotFound == 1 && AllComplete == 1 && AllCanceled == 1) || (PONotFound == 0 && AllComplete == 1 && AllCanceled == 0) || (PONotFound == 0 && AllComplete == 0 && AllCanceled == 1))
                                 {
 
                                 }
@@ -211,8 +211,8 @@ namespace Microsoft.Crm.Sdk.Samples
                             }
                             else if (code == 4)
                             {
-                                int CanAllow = 1;
-                                int CanAllow1 = 1;
+                                int AllComplete = 1;
+                                int AllCanceled = 1;
                                 int PONotFound = 0;
 
                                 QueryExpression qryPOs = new QueryExpression
@@ -247,12 +247,12 @@ namespace Microsoft.Crm.Sdk.Samples
 
                                             if (status != null && status != "Canceled")
                                             {
-                                                CanAllow1 = 0;
+                                                AllCanceled = 0;
                                             }
 
                                             if (status != null && status != "Complete")
                                             {
-                                                CanAllow = 0;
+                                                AllComplete = 0;
                                             }
                                         }
                                     }
@@ -262,7 +262,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     PONotFound = 1;
                                 }
 
-                                if ((PONotFound == 1 && CanAllow == 1 && CanAllow1 == 1) || (PONotFound == 0 && CanAllow == 0 && CanAllow1 == 1))
+                                if ((PONotFound == 1 && AllComplete == 1 && AllCanceled == 1) || (PONotFound == 0 && AllComplete == 0 && AllCanceled == 1))
                                 {
 
                                 }
